@@ -328,11 +328,11 @@ namespace CalmBlue.Android
 					{
 						BLEDeviceType type = (BLEDeviceType)typeId;
 						
-						// Here the full update is raised before the address mapping, the reverse
-						// of the type, connected and connecting handlers; keep the order the same
-						// as OnDirectUpdateDeviceFull.
-						this.OnUpdateDeviceFull( address, type, battery, distance, connected, connecting );
+						// The address is registered before the full update, as in the type,
+						// connected and connecting handlers, so that a device first seen here keeps
+						// it; keep the order the same as OnDirectUpdateDeviceFull.
 						this.OnDeviceAddress( address, address );
+						this.OnUpdateDeviceFull( address, type, battery, distance, connected, connecting );
 					}
 				}
 			}
@@ -459,9 +459,9 @@ namespace CalmBlue.Android
 		public void OnDirectUpdateDeviceFull( string address, BLEDeviceType type, int battery,
 		                                      float distance, bool connected, bool connecting )
 		{
-			// Full update is queued before the address mapping, matching OnJavaUpdateDeviceFull.
-			this.PushEvent( new BLEDeviceFullEvent( address, type, battery, distance, connected, connecting ) );
+			// Address mapping is queued before the full update, matching OnJavaUpdateDeviceFull.
 			this.PushEvent( new BLEDeviceAddressEvent( address, address ) );
+			this.PushEvent( new BLEDeviceFullEvent( address, type, battery, distance, connected, connecting ) );
 		}
 		
 		public void OnDirectDeviceRemoved( string address )
