@@ -198,7 +198,7 @@ namespace CalmBlue.Android
 			{
 				// Native messages arrive as one string with fields separated by '!', e.g.
 				// "AA:BB!3"; a message with a different field count is ignored silently.
-				string[] args = argsStr.Split( new[] { '!' } );
+				string[] args = argsStr.Split( '!' );
 				if ( args.Length == 2 )
 				{
 					string address = args[0];
@@ -224,7 +224,7 @@ namespace CalmBlue.Android
 		{
 			try
 			{
-				string[] args = argsStr.Split( new[] { '!' } );
+				string[] args = argsStr.Split( '!' );
 				if ( args.Length == 2 )
 				{
 					string address = args[0];
@@ -245,7 +245,7 @@ namespace CalmBlue.Android
 		{
 			try
 			{
-				string[] args = argsStr.Split( new[] { '!' } );
+				string[] args = argsStr.Split( '!' );
 				if ( args.Length == 2 )
 				{
 					string address = args[0];
@@ -270,7 +270,7 @@ namespace CalmBlue.Android
 		{
 			try
 			{
-				string[] args = argsStr.Split( new[] { '!' } );
+				string[] args = argsStr.Split( '!' );
 				if ( args.Length == 2 )
 				{
 					string address = args[0];
@@ -290,7 +290,7 @@ namespace CalmBlue.Android
 		{
 			try
 			{
-				string[] args = argsStr.Split( new[] { '!' } );
+				string[] args = argsStr.Split( '!' );
 				if ( args.Length == 2 )
 				{
 					string address = args[0];
@@ -310,7 +310,7 @@ namespace CalmBlue.Android
 		{
 			try
 			{
-				string[] args = argsStr.Split( new[] { '!' } );
+				string[] args = argsStr.Split( '!' );
 				if ( args.Length == 6 )
 				{
 					string address = args[0];
@@ -358,7 +358,7 @@ namespace CalmBlue.Android
 		{
 			try
 			{
-				string[] args = argsStr.Split( new[] { '!' } );
+				string[] args = argsStr.Split( '!' );
 				if ( args.Length == 4 )
 				{
 					string address = args[0];
@@ -402,7 +402,7 @@ namespace CalmBlue.Android
 		{
 			try
 			{
-				string[] args = argsStr.Split( new[] { '!' } );
+				string[] args = argsStr.Split( '!' );
 				if ( args.Length == 2 )
 				{
 					string address = args[0];
